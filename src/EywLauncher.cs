@@ -555,14 +555,12 @@ namespace EywLauncher
 				_delays.Add(processIndex, _timerDelay);
 			}
 
-			// The path is always quoted, so it may contain spaces; without a path the node fails
-			// parsing.
+			// The path goes to ProcessStartInfo as it is, unquoted, even with spaces; without a path
+			// the node fails parsing.
 			if (reader.GetAttribute("path") != null)
 			{
 				AppendTextBox("*** Python Path: " + reader.GetAttribute("path") + "\n");
-				strCmdLine += "\"";
 				strCmdLine += reader.GetAttribute("path");
-				strCmdLine += "\"";
 			}
 			if (reader.GetAttribute("argsString") != null)
 			{
@@ -664,6 +662,7 @@ namespace EywLauncher
 				// Index 0 is started right away with no delay; the delay stored for index 0 is
 				// never used.
 				Process process = _processes[0];
+				process.SynchronizingObject = this;
 
 				switch (_processesTypes[0]) 
 				{
@@ -733,6 +732,7 @@ namespace EywLauncher
 			if(_processes.Count > _curProcess) 
 			{
 				Process process = _processes[_curProcess];
+				process.SynchronizingObject = this;
 
 				switch (_processesTypes[_curProcess]) 
 				{
