@@ -71,6 +71,7 @@ namespace EywLauncher
 				if (DEBUG_MODE)
 					_tray.ShowBalloonTip(250, "Launcher ", "Failed to read config file!", ToolTipIcon.Error);
 				AppendTextBox("Failed to read config file!\n");
+				_processes.Clear();
 
 				return;
 			}
@@ -159,6 +160,9 @@ namespace EywLauncher
 
 				while (reader.Read())
 				{
+					// An end tag has its element's name too; only a start tag begins a node.
+					if (reader.NodeType != XmlNodeType.Element)
+						continue;
 					if (reader.Name.Equals("EywProcess"))
 					{
 						AppendTextBox("** EywProcess Found:\n");
@@ -616,7 +620,10 @@ namespace EywLauncher
 				catch (Exception ex)
 				{
 						ex.ToString();
-						return "";
+				}
+				finally
+				{
+					subKey.Close();
 				}
 			}
 
@@ -710,8 +717,8 @@ namespace EywLauncher
 			if (_processes.Count > _curProcess) 
 			{
 				// Each later process waits its own delay in milliseconds, counted from the
-				// previous launch. A zero or negative delay makes the Timer constructor throw.
-				_timer = new System.Timers.Timer(_delays[_curProcess]);
+				// previous launch. A zero or negative delay waits 1 ms, the least the Timer takes.
+				_timer = new System.Timers.Timer(Math.Max(_delays[_curProcess], 1));
 				_timer.Elapsed += new ElapsedEventHandler(On_Timer_elapsed);
 				
 				_timer.Start();
@@ -780,7 +787,7 @@ namespace EywLauncher
 			_running = true;
 			if (_processes.Count > _curProcess) 
 			{
-				_timer = new System.Timers.Timer(_delays[_curProcess]);
+				_timer = new System.Timers.Timer(Math.Max(_delays[_curProcess], 1));
 				_timer.Elapsed += new ElapsedEventHandler(On_Timer_elapsed);
 				
 				_timer.Start();
@@ -795,6 +802,9 @@ namespace EywLauncher
 		private void Stop() 
 		{
 			AppendTextBox("Stopping...\n");
+			// A start delay still pending would launch the next process after the stop.
+			if (_timer != null)
+				_timer.Stop();
 			// The order matters: event handlers are detached first, so killing the processes does
 			// not re-enter Stop through the Exited handlers. Each step has its own try, so a
 			// process that never started (Id throws) is skipped without stopping the loop.
@@ -838,7 +848,8 @@ namespace EywLauncher
 		private static void KillAllChildrenProcesses(uint parentProcessId)
 		{
 			// This is a recursive, depth-first WMI walk. The launcher's own PID is excluded so it
-			// never kills itself; errors propagate to Stop's catch and end the rest of that tree.
+			// never kills itself. A child that has exited since the query is skipped; other errors
+			// propagate to Stop's catch and end the rest of that tree.
 			ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT * FROM Win32_Process WHERE ParentProcessId=" + parentProcessId);
 			ManagementObjectCollection collection = searcher.Get();
 			if (collection.Count > 0)
@@ -849,11 +860,19 @@ namespace EywLauncher
 					if ((int)childProcessId != Process.GetCurrentProcess().Id)
 					{
 						KillAllChildrenProcesses(childProcessId);
-						Process childProcess = Process.GetProcessById((int)childProcessId);
-						childProcess.Kill();
+						try
+						{
+							Process childProcess = Process.GetProcessById((int)childProcessId);
+							childProcess.Kill();
+						}
+						catch (ArgumentException)
+						{
+						}
 					}
 				}
 			}
+			collection.Dispose();
+			searcher.Dispose();
 		}
 
 		private bool	_exitOnGuiClose;

@@ -8,7 +8,7 @@ using System.IO;
 
 namespace System.Management
 {
-	public class ManagementObjectSearcher
+	public class ManagementObjectSearcher : IDisposable
 	{
 		const string ParentCondition = "ParentProcessId=";
 		readonly string _query;
@@ -44,9 +44,14 @@ namespace System.Management
 			}
 			return new ManagementObjectCollection(children);
 		}
+
+		// Nothing to release: the searcher holds only its query.
+		public void Dispose()
+		{
+		}
 	}
 
-	public class ManagementObjectCollection : IEnumerable<ManagementObject>
+	public class ManagementObjectCollection : IEnumerable<ManagementObject>, IDisposable
 	{
 		readonly List<ManagementObject> _objects;
 
@@ -68,6 +73,11 @@ namespace System.Management
 		IEnumerator IEnumerable.GetEnumerator()
 		{
 			return GetEnumerator();
+		}
+
+		// Nothing to release: the list is read from /proc in full.
+		public void Dispose()
+		{
 		}
 	}
 

@@ -188,9 +188,10 @@ namespace EywLauncher.Tests
 		[Fact]
 		public void J6_AnExtraProcessRunsWithItsArguments()
 		{
-			var launcher = StartRun(@"<Config><ExtraProcess path=""/bin/sh"" argsString='-c ""echo $((6 * 7))""' /></Config>");
+			var launcher = StartRun(@"<Config><ExtraProcess path=""/bin/sh"" argsString='-c ""echo $((6 * 7))""'></ExtraProcess></Config>");
 
 			Assert.True(WaitFor(() => Log(launcher).Contains("\n42\n")), Log(launcher));
+			Assert.DoesNotContain("Failed to read config file!", Log(launcher));
 		}
 
 		[Fact]
@@ -214,6 +215,12 @@ namespace EywLauncher.Tests
 			Assert.Contains("Stopping...\n", Log(broken));
 			Pump(500);
 			Assert.DoesNotContain("EywConsole.exe", Log(broken));
+
+			Click(launcher, "Stop");
+			var zero = StartRun(@"<Config startdelay=""0"">
+				<EywProcess path=""" + EyesWeb + @""" /><EywProcess path=""" + EyesWeb + @""" /><EywProcess path=""" + EyesWeb + @""" mode=""gui"" />
+			</Config>");
+			Assert.True(WaitFor(() => Log(zero).Contains("EywGui.exe\n")), Log(zero));
 		}
 
 		// Starts a script of this test's own that starts a child and prints both process ids.
@@ -239,6 +246,11 @@ namespace EywLauncher.Tests
 
 			Click(launcher, "Start");
 			Assert.True(WaitFor(() => Regex.Matches(Log(launcher), "child ").Count == 2), Log(launcher));
+
+			var delayed = StartRun(@"<Config startdelay=""500""><EywProcess path=""" + EyesWeb + @""" /><EywProcess path=""" + EyesWeb + @""" mode=""gui"" /></Config>");
+			Click(delayed, "Stop");
+			Pump(1000);
+			Assert.DoesNotContain("EywGui.exe", Log(delayed));
 		}
 
 		[Fact]
@@ -295,7 +307,7 @@ namespace EywLauncher.Tests
 		{
 			var missingFile = new EywLauncher(false, TestFolder + "/missing.xml");
 			_launchers.Add(missingFile);
-			foreach (var launcher in new[] { missingFile, Launch(@"<Config><ExtraProcess argsString=""x"" /></Config>") })
+			foreach (var launcher in new[] { missingFile, Launch(@"<Config><ExtraProcess path=""/bin/echo"" argsString=""started"" /><ExtraProcess argsString=""x"" /></Config>") })
 			{
 				Assert.Contains("Failed to read config file!\n", Log(launcher));
 
