@@ -465,41 +465,41 @@ namespace EywLauncher
 
 			while (status)
 			{
-				string guiPatchArgsString = "";
+				string scriptArgsString = "";
 				if (reader.GetAttribute("path") != null)
 				{
-					guiPatchArgsString += reader.GetAttribute("path");
+					scriptArgsString += reader.GetAttribute("path");
 
 					// Leading slashes are stripped so that a relative script path is appended to
 					// BaseDirectory, which already ends with a separator. Example: "\scripts\a.py"
 					// becomes "<base>scripts\a.py".
-					while (guiPatchArgsString.StartsWith("\\"))
+					while (scriptArgsString.StartsWith("\\"))
 					{
-						guiPatchArgsString = guiPatchArgsString.Remove(0, 1);
+						scriptArgsString = scriptArgsString.Remove(0, 1);
 					}
-					while (guiPatchArgsString.StartsWith("/"))
+					while (scriptArgsString.StartsWith("/"))
 					{
-						guiPatchArgsString = guiPatchArgsString.Remove(0, 1);
+						scriptArgsString = scriptArgsString.Remove(0, 1);
 					}
-					if (!Path.IsPathRooted(guiPatchArgsString))
+					if (!Path.IsPathRooted(scriptArgsString))
 					{
-						guiPatchArgsString = AppDomain.CurrentDomain.BaseDirectory + guiPatchArgsString;
+						scriptArgsString = AppDomain.CurrentDomain.BaseDirectory + scriptArgsString;
 					}
 
-					if (guiPatchArgsString.Contains(" "))
+					if (scriptArgsString.Contains(" "))
 					{
-						guiPatchArgsString = guiPatchArgsString.Insert(0, "\"");
-						guiPatchArgsString += "\"";
+						scriptArgsString = scriptArgsString.Insert(0, "\"");
+						scriptArgsString += "\"";
 					}
-					AppendTextBox("*** Script Path: " + guiPatchArgsString + "\n");
+					AppendTextBox("*** Script Path: " + scriptArgsString + "\n");
 				}
 
 				// An empty path attribute becomes BaseDirectory itself; that case is skipped. No
 				// separator is inserted between mainFile entries, so only one is effectively
 				// usable.
-				if (!guiPatchArgsString.Equals(AppDomain.CurrentDomain.BaseDirectory))
+				if (!scriptArgsString.Equals(AppDomain.CurrentDomain.BaseDirectory))
 				{
-					strArgs += guiPatchArgsString;
+					strArgs += scriptArgsString;
 				}
 
 				status = reader.ReadToNextSibling("mainFile");
@@ -991,20 +991,20 @@ namespace EywLauncher
 
 		private System.ComponentModel.IContainer components;
 		private System.Windows.Forms.RichTextBox ConsoleLog;
-		private MenuItem menuItem1;
-		private MenuItem menuItem2;
-		private MenuItem menuItem3;
-		private MenuItem menuItem4;
+		private MenuItem startMenuItem;
+		private MenuItem showConsoleMenuItem;
+		private MenuItem quitMenuItem;
+		private MenuItem stopMenuItem;
 		private int _curProcess;
 
 		private void InitializeComponent()
 		{
 			this.components = new System.ComponentModel.Container();
 			this._cm = new ContextMenu();
-			this.menuItem1 = new MenuItem();
-			this.menuItem4 = new MenuItem();
-			this.menuItem2 = new MenuItem();
-			this.menuItem3 = new MenuItem();
+			this.startMenuItem = new MenuItem();
+			this.stopMenuItem = new MenuItem();
+			this.showConsoleMenuItem = new MenuItem();
+			this.quitMenuItem = new MenuItem();
 			this._tray = new NotifyIcon(this.components);
 			this.ConsoleLog = new System.Windows.Forms.RichTextBox();
 			this.SuspendLayout();
@@ -1012,35 +1012,35 @@ namespace EywLauncher
 			// _cm
 			// 
 			this._cm.MenuItems.AddRange(new MenuItem[] 
-										{	this.menuItem1, 
-											this.menuItem4, 
-											this.menuItem2,
-											this.menuItem3
+										{	this.startMenuItem, 
+											this.stopMenuItem, 
+											this.showConsoleMenuItem,
+											this.quitMenuItem
 										});
 			// 
-			// menuItem1
+			// startMenuItem
 			// 
-			this.menuItem1.Index = 0;
-			this.menuItem1.Text = "Start";
-			this.menuItem1.Click += new System.EventHandler(Start_Click);
+			this.startMenuItem.Index = 0;
+			this.startMenuItem.Text = "Start";
+			this.startMenuItem.Click += new System.EventHandler(Start_Click);
 			// 
-			// menuItem4
+			// stopMenuItem
 			// 
-			this.menuItem4.Index = 1;
-			this.menuItem4.Text = "Stop";
-			this.menuItem4.Click += new System.EventHandler(Stop_Click);
+			this.stopMenuItem.Index = 1;
+			this.stopMenuItem.Text = "Stop";
+			this.stopMenuItem.Click += new System.EventHandler(Stop_Click);
 			// 
-			// menuItem2
+			// showConsoleMenuItem
 			// 
-			this.menuItem2.Index = 2;
-			this.menuItem2.Text = "Show Console";
-			this.menuItem2.Click += new System.EventHandler(Show_Console);
+			this.showConsoleMenuItem.Index = 2;
+			this.showConsoleMenuItem.Text = "Show Console";
+			this.showConsoleMenuItem.Click += new System.EventHandler(Show_Console);
 			// 
-			// menuItem3
+			// quitMenuItem
 			// 
-			this.menuItem3.Index = 3;
-			this.menuItem3.Text = "Quit";
-			this.menuItem3.Click += new System.EventHandler(Close_Click);
+			this.quitMenuItem.Index = 3;
+			this.quitMenuItem.Text = "Quit";
+			this.quitMenuItem.Click += new System.EventHandler(Close_Click);
 			// 
 			// _tray
 			//
