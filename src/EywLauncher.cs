@@ -439,7 +439,6 @@ namespace EywLauncher
 			}
 			if (reader.GetAttribute("path") != null)
 			{
-				strPath = strPath ?? "";
 				strPath += reader.GetAttribute("path");
 				AppendTextBox("*** Python Path: " + strPath + "\n");
 				if (!strPath.EndsWith("\\"))
@@ -614,8 +613,7 @@ namespace EywLauncher
 				try
 				{
 					string[] valueNames = subKey.GetValueNames();
-					string path = (string)subKey.GetValue(valueNames[0]);
-					return path;
+					return (string)subKey.GetValue(valueNames[0]);
 				}
 				catch (Exception ex)
 				{
@@ -967,8 +965,7 @@ namespace EywLauncher
 			{
 				// The final asynchronous callback carries null Data at end of stream; it appends
 				// just a newline.
-				String strOutput = outLine.Data + "\n";
-				AppendTextBox(strOutput);
+				AppendTextBox(outLine.Data + "\n");
 			}
 			catch (Exception ex)
 			{
@@ -980,8 +977,7 @@ namespace EywLauncher
 		{
 			try
 			{
-				String strOutput = outLine.Data + "\n";
-				AppendTextBox(strOutput);
+				AppendTextBox(outLine.Data + "\n");
 			}
 			catch (Exception ex)
 			{
@@ -1045,7 +1041,7 @@ namespace EywLauncher
 			// _tray
 			//
 			this._tray.ContextMenu = this._cm;
-			this._tray.Icon = new System.Drawing.Icon(@Directory.GetCurrentDirectory() + @"\resources\" + @"trayIcon.ico");
+			this._tray.Icon = new System.Drawing.Icon(Directory.GetCurrentDirectory() + @"\resources\" + @"trayIcon.ico");
 			this._tray.Visible = true;
 			// 
 			// ConsoleLog
@@ -1063,7 +1059,7 @@ namespace EywLauncher
 			// 
 			// Console - Form
 			// 
-			this.Icon = new System.Drawing.Icon(@Directory.GetCurrentDirectory() + @"\resources\" + @"appIcon.ico");
+			this.Icon = new System.Drawing.Icon(Directory.GetCurrentDirectory() + @"\resources\" + @"appIcon.ico");
 			this.BackColor = System.Drawing.SystemColors.Control;
 			this.ClientSize = new System.Drawing.Size(1004, 448);
 			this.Controls.Add(this.ConsoleLog);
