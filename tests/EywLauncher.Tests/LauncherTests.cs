@@ -111,7 +111,7 @@ namespace EywLauncher.Tests
 		}
 
 		[Fact]
-		public void J1_TheConfigIsLoggedAsItIsRead()
+		public void TheConfigIsLoggedAsItIsRead()
 		{
 			string log = Log(Launch(@"<Config exitOnGuiClose=""false"" closeOnAnyError=""true"" autostart=""false"" startdelay=""300"">
 				<EywProcess path=""/opt/eyw"" mode=""gui"" args=""-v""><Patch path=""a.eywx"" /></EywProcess>
@@ -129,7 +129,7 @@ namespace EywLauncher.Tests
 		}
 
 		[Fact]
-		public void J3_EyesWebProgramsGetTheirArgsAndPatches()
+		public void EyesWebProgramsGetTheirArgsAndPatches()
 		{
 			var launcher = StartRun(@"<Config startdelay=""10"">
 				<EywProcess path=""" + EyesWeb + @""" mode=""console"" args=""-v""><Patch path=""a.eywx"" /><Patch path=""b c.eywx"" /></EywProcess>
@@ -141,7 +141,7 @@ namespace EywLauncher.Tests
 		}
 
 		[Fact]
-		public void J4_TheMobileRuntimeGetsTheRadFiles()
+		public void TheMobileRuntimeGetsTheRadFiles()
 		{
 			var launcher = StartRun(@"<Config>
 				<EywMobileProcess path=""" + EyesWeb + @"""><RadFile path=""a.rad"" /><RadFile path=""b c.rad"" /></EywMobileProcess>
@@ -151,12 +151,12 @@ namespace EywLauncher.Tests
 		}
 
 		[Fact]
-		public void J5_ThePythonScriptRunsFromThePathOrTheRegistry()
+		public void ThePythonScriptRunsFromThePathOrTheRegistry()
 		{
-			string ran = TestFolder + "/j5.out";
+			string ran = TestFolder + "/python.out";
 			_files.Add(ran);
-			WriteFile(InLauncherFolder("j5.py"), "open(r'" + ran + "', 'a').write('ran\\n')\n");
-			string config = @"<Config closeOnAnyError=""false""><MetaEywProcess{0}><mainFile path=""j5.py"" /></MetaEywProcess></Config>";
+			WriteFile(InLauncherFolder("python.py"), "open(r'" + ran + "', 'a').write('ran\\n')\n");
+			string config = @"<Config closeOnAnyError=""false""><MetaEywProcess{0}><mainFile path=""python.py"" /></MetaEywProcess></Config>";
 
 			StartRun(string.Format(config, @" path=""" + Python + @""""));
 			Assert.True(WaitFor(() => File.Exists(ran)));
@@ -186,7 +186,7 @@ namespace EywLauncher.Tests
 		}
 
 		[Fact]
-		public void J6_AnExtraProcessRunsWithItsArguments()
+		public void AnExtraProcessRunsWithItsArguments()
 		{
 			var launcher = StartRun(@"<Config><ExtraProcess path=""/bin/sh"" argsString='-c ""echo $((6 * 7))""'></ExtraProcess></Config>");
 
@@ -195,7 +195,7 @@ namespace EywLauncher.Tests
 		}
 
 		[Fact]
-		public void J7_ProcessesStartInOrderAfterTheirDelays()
+		public void ProcessesStartInOrderAfterTheirDelays()
 		{
 			var watch = Stopwatch.StartNew();
 			var launcher = StartRun(@"<Config startdelay=""1500"">
@@ -236,7 +236,7 @@ namespace EywLauncher.Tests
 		}
 
 		[Fact]
-		public void J8_StopKillsTheProcessesAndTheirChildren()
+		public void StopKillsTheProcessesAndTheirChildren()
 		{
 			int[] processIds;
 			var launcher = LaunchParentAndChild(out processIds);
@@ -254,7 +254,7 @@ namespace EywLauncher.Tests
 		}
 
 		[Fact]
-		public void J9_TheConsoleShowsAndItsCloseBoxOnlyHidesIt()
+		public void TheConsoleShowsAndItsCloseBoxOnlyHidesIt()
 		{
 			var launcher = Launch("<Config />");
 
@@ -270,7 +270,7 @@ namespace EywLauncher.Tests
 		}
 
 		[Fact]
-		public void J10_QuitKillsTheProcessesAndEnds()
+		public void QuitKillsTheProcessesAndEnds()
 		{
 			int[] processIds;
 			var launcher = LaunchParentAndChild(out processIds);
@@ -280,7 +280,7 @@ namespace EywLauncher.Tests
 		}
 
 		[Fact]
-		public void J11_TheLauncherReactsToTheExitOfTheMobileRuntimeAndPython()
+		public void TheLauncherReactsToTheExitOfTheMobileRuntimeAndPython()
 		{
 			var launcher = StartRun(@"<Config startdelay=""10"">
 				<EywProcess path=""" + EyesWeb + @""" /><EywMobileProcess path=""" + EyesWeb + @""" />
@@ -294,16 +294,16 @@ namespace EywLauncher.Tests
 			Assert.Equal(Thread.CurrentThread.ManagedThreadId, disposedOn);
 			Assert.True(processes[0].WaitForExit(5000));
 
-			WriteFile(InLauncherFolder("j11.py"), "pass\n");
+			WriteFile(InLauncherFolder("exit.py"), "pass\n");
 			var python = StartRun(@"<Config closeOnAnyError=""false"">
-				<MetaEywProcess path=""" + Python + @"""><mainFile path=""j11.py"" /></MetaEywProcess>
+				<MetaEywProcess path=""" + Python + @"""><mainFile path=""exit.py"" /></MetaEywProcess>
 			</Config>");
 			Assert.True(WaitFor(() => Log(python).Contains("Stopping...\n")));
 			Assert.False(python.IsDisposed);
 		}
 
 		[Fact]
-		public void J12_ABadConfigIsReportedAndStartStartsNothing()
+		public void ABadConfigIsReportedAndStartStartsNothing()
 		{
 			var missingFile = new EywLauncher(false, TestFolder + "/missing.xml");
 			_launchers.Add(missingFile);
